@@ -146,6 +146,16 @@ public class TarjetaTests : ConArchivos {
 		var c = Abrir(dc);
 		Rechaza("The image has 2 slices and this card only has room for 1.", () => c.RestaurarImagen(r, avance.Add));
 		Assert.Equal(antes, dc);
+
+		// Declara 3 slices en una partición de 2: su imagen de 2 está completa.
+		var dd = Nueva(2);
+		dd[2048 * 512 + 28] = 3;
+		string r2 = Ruta("declara.img");
+		Abrir(dd).GuardarImagen(r2, x => { });
+		Assert.Equal(2, Tarjeta.SlicesDeImagen(r2));
+		b.RestaurarImagen(r2, x => { });
+		Assert.Equal(dd, Trozo(db, 0, dd.Length));
+		Assert.Equal(2, b.Slices);
 	}
 
 	[Fact]

@@ -42,6 +42,8 @@ namespace CpmSd
         public int Slices { get; private set; }
         /// <summary>Lo que la tabla de particiones dice; no siempre es lo que hay.</summary>
         public int Declarados { get; private set; }
+        /// <summary>Los slices que caben en la partición, quepan o no en el medio.</summary>
+        private long particion;
         public const int MAXSLICES = 256;
         private static readonly byte[] TEXTO_MARCA = System.Text.Encoding.ASCII.GetBytes("CPMSLICE");
         /// <summary>
@@ -90,6 +92,7 @@ namespace CpmSd
             // INICIO. For example, a 65536-sector partition on a larger card gives 65536 / 16384 =
             // 4.
             long hasta = Math.Min(fin, sectoresDisco - INICIO) / SECTORES_SLICE;
+            particion = fin / SECTORES_SLICE;
             // A ushort cannot be negative, so only a declared 0 gets here, and it is taken as 1.
             if (n <= 0) n = 1; Declarados = n;
             // If the card declares 10 slices but only 4 fit, Slices becomes 4 and Declarados stays
@@ -301,8 +304,9 @@ namespace CpmSd
                 // The same checks run on the file. Its sector count is the file length divided by
                 // 512, so a trailing partial sector is ignored.
                 Tarjeta t = new Tarjeta(f, f.Length / SEC, ruta);
-                // A declared count above 256 is capped rather than taken as missing data.
-                if (t.Declarados > t.Slices && t.Declarados <= MAXSLICES)
+                // A declared count above 256, or above the partition's slices, is capped rather
+                // than taken as missing data.
+                if (Math.Min(t.Declarados, t.particion) > t.Slices && t.Declarados <= MAXSLICES)
                     throw new ErrorCpm(Idioma.T("The image is smaller than it says: it is not complete."));
                 return t.Slices;
             }
@@ -318,8 +322,9 @@ namespace CpmSd
             {
                 Tarjeta img = new Tarjeta(f, f.Length / SEC, ruta);
                 // Lo que la imagen cree que es, y no lo que encuentra: si el
-                // archivo acaba antes, el examen se queda corto y la prueba es falsa.
-                if (img.Declarados > img.Slices && img.Declarados <= MAXSLICES)
+                // archivo acaba antes, el examen se queda corto y la prueba es falsa. Lo que
+                // declara sólo cuenta hasta donde llega su partición.
+                if (Math.Min(img.Declarados, img.particion) > img.Slices && img.Declarados <= MAXSLICES)
                     throw new ErrorCpm(Idioma.T("The image is smaller than it says: it is not complete."));
                 long sectores = img.SectoresImagen;
                 // The room figure counts whole slices after INICIO. A 100000-sector card gives
