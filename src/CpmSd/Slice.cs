@@ -8,9 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Management;
 using System.Text;
-using System.Windows.Forms;
 
 namespace CpmSd {
 /// <summary>Una reserva CP/M es una rebanada de 16384 sectores.</summary>
