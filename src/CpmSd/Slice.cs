@@ -14,11 +14,12 @@ namespace CpmSd {
 /// <summary>Una reserva CP/M es una rebanada de 16384 sectores.</summary>
 public class Slice {
 	/// <summary>
-	/// Serves both as the reserved sectors before the directory and as the size in bytes of a
-	/// directory entry; 32 reserved sectors plus 2044 blocks of 8 sectors fill the 16384-sector
-	/// slice exactly.
+	/// Reserved sectors before the directory; 32 reserved sectors plus 2044 blocks of 8 sectors
+	/// fill the 16384-sector slice exactly.
 	/// </summary>
 	public const int RESERVADOS  = 32;
+	/// <summary>Bytes de una entrada de directorio.</summary>
+	public const int BYTES_ENTRADA = 32;
 	/// <summary>
 	/// 64 sectors of 512 bytes hold 1024 entries of 32 bytes.
 	/// </summary>
@@ -76,7 +77,7 @@ public class Slice {
 	internal Slice(Tarjeta t, int n) {
 		this.t = t;
 		Numero = n;
-		base_  = 2048L + (long)n * 16384;
+		base_  = Tarjeta.INICIO + n * Tarjeta.SECTORES_SLICE;
 		Releer();
 	}
 
@@ -108,7 +109,7 @@ public class Slice {
 		// Entries with the same user, name and extension are extents of one file; the attributes
 		// are taken from the first of them by index.
 		for (int e = 0; e < ENTRADAS; e++) {
-			int o = e * RESERVADOS;
+			int o = e * BYTES_ENTRADA;
 			byte u = dir[o];
 			if (u == 0xE5) { EntradasLibres++; continue; }
 			// User values above 15 are the label (32) or the date headers (0x21), not file
@@ -148,11 +149,11 @@ public class Slice {
 			int ult = a.Entradas[a.Entradas.Count - 1];
 			// Size is the last extent's number × 128 plus its record count; for example, logical
 			// extent 2 with byte 15 = 44 gives 300 records.
-			a.Registros = Logica(ult) * 128 + dir[ult * RESERVADOS + 15];
+			a.Registros = Logica(ult) * 128 + dir[ult * BYTES_ENTRADA + 15];
 			// las fechas están en el cabecero del grupo de la primera entrada
 			int ent = a.Entradas[0], l3 = ent | 3;
-			if (dir[l3 * RESERVADOS] == 0x21) {
-				int p = l3 * RESERVADOS + 1 + (ent & 3) * 10;
+			if (dir[l3 * BYTES_ENTRADA] == 0x21) {
+				int p = l3 * BYTES_ENTRADA + 1 + (ent & 3) * 10;
 				DateTime c = LeerSello(dir, p + 4), m = LeerSello(dir, p);
 				// The stamp at offset +4 is preferred, and the one at +0 is used only when the
 				// first is empty.
@@ -196,21 +197,21 @@ public class Slice {
 	public static byte[] DirectorioVacio(string nombre, DateTime fecha) {
 		// Entry 0 becomes the label, entries 3, 7, 11 and onward become zeroed date headers, and
 		// all others stay free.
-		var d = new byte[ENTRADAS * RESERVADOS];
+		var d = new byte[ENTRADAS * BYTES_ENTRADA];
 		// Todas las entradas libres…
 		for (int i = 0; i < d.Length; i++) d[i] = 0xE5;
 		// …menos los cabeceros de fecha, uno de cada cuatro
 		for (int e = 3; e < ENTRADAS; e += 4) {
-			d[e * RESERVADOS] = 0x21;
-			for (int i = 1; i < RESERVADOS; i++) d[e * RESERVADOS + i] = 0;
+			d[e * BYTES_ENTRADA] = 0x21;
+			for (int i = 1; i < BYTES_ENTRADA; i++) d[e * BYTES_ENTRADA + i] = 0;
 		}
-		d[0] = RESERVADOS;
+		d[0] = 0x20;
 		// The label is upper-cased, space-padded and cut to 11 characters; null counts as empty.
 		byte[] nom = Encoding.ASCII.GetBytes((nombre ?? "").ToUpperInvariant().PadRight(11).Substring(0, 11));
 		Array.Copy(nom, 0, d, 1, 11);
 		d[12] = 49;
 		d[13] = d[14] = d[15] = 0;
-		for (int i = 16; i < 24; i++) d[i] = RESERVADOS;
+		for (int i = 16; i < 24; i++) d[i] = 0x20;
 		// The same date goes into both stamp fields of the label, at bytes 24 and 28.
 		PonSello(d, 24, fecha);
 		PonSello(d, 28, fecha);
@@ -222,7 +223,7 @@ public class Slice {
 	/// give 35.
 	/// </summary>
 	private int Logica(int e) {
-		int o = e * RESERVADOS;
+		int o = e * BYTES_ENTRADA;
 		return (dir[o + 12] & 0x1F) + dir[o + 14] * 32;
 	}
 
@@ -243,7 +244,7 @@ public class Slice {
 		var d = new byte[a.Registros * 128];
 		int pos = 0;
 		foreach (int e in a.Entradas) {
-			int o = e * RESERVADOS;
+			int o = e * BYTES_ENTRADA;
 			for (int p = 0; p < PUNTEROS && pos < d.Length; p++) {
 				int b = BitConverter.ToUInt16(dir, o + 16 + p * 2);
 				int n = Math.Min(BLOQUE, d.Length - pos);
@@ -273,10 +274,10 @@ public class Slice {
 	internal static bool DirectorioValido(byte[] d) {
 		// The buffer must hold at least 1024 × 32 bytes.
 		for (int e = 0; e < ENTRADAS; e++) {
-			int o = e * RESERVADOS;
+			int o = e * BYTES_ENTRADA;
 			byte u = d[o];
 			// Free entries, the label and date headers are accepted without further checks.
-			if (u == 0xE5 || u == RESERVADOS || u == 0x21) continue;
+			if (u == 0xE5 || u == 0x20 || u == 0x21) continue;
 			if (u > 31) return false;
 			// User values 16 to 31 pass unchecked; only user areas 0 to 15 have their names and
 			// pointers checked.
@@ -335,8 +336,8 @@ public class Slice {
 		var sectores = new SortedSet<int>();
 		// Sixteen entries share a 512-byte sector; for example, entry 37 is in sector 2. SortedSet
 		// writes each sector once, in order.
-		foreach (int e in entradas) sectores.Add(e * RESERVADOS / 512);
-		foreach (int s in sectores) t.Escribir(base_ + RESERVADOS + s, dir, s * 512, 1);
+		foreach (int e in entradas) sectores.Add(e * BYTES_ENTRADA / Tarjeta.SEC);
+		foreach (int s in sectores) t.Escribir(base_ + RESERVADOS + s, dir, s * Tarjeta.SEC, 1);
 	}
 
 	/// <summary>Añade un archivo; uno del mismo nombre se reemplaza.</summary>
@@ -397,7 +398,7 @@ public class Slice {
 		// New entries come from free slots first; the old file's entries fill any shortfall, in
 		// its logical order.
 		for (int e = 0; e < ENTRADAS && ent.Count < necent; e++)
-			if (dir[e * RESERVADOS] == 0xE5) ent.Add(e);
+			if (dir[e * BYTES_ENTRADA] == 0xE5) ent.Add(e);
 		// las entradas del archivo viejo que sobren se marcan libres al final
 
 		var libres = new List<int>();
@@ -407,9 +408,9 @@ public class Slice {
 			}
 		int restantes = registros;
 		for (int i = 0; i < necent; i++) {
-			int o = ent[i] * RESERVADOS;
+			int o = ent[i] * BYTES_ENTRADA;
 			// The entry is cleared, so its archive bit (bit 7 of byte 11) ends up off.
-			for (int j = 0; j < RESERVADOS; j++) dir[o + j] = 0;
+			for (int j = 0; j < BYTES_ENTRADA; j++) dir[o + j] = 0;
 			dir[o] = (byte)usuario;
 			PonNombre(o, b, x);
 			if (soloLectura) dir[o + 9] |= 0x80;
@@ -434,7 +435,7 @@ public class Slice {
 		}
 		// Old entries the new file does not need are freed; their blocks become free at the next
 		// Releer.
-		foreach (int e in libres) dir[e * RESERVADOS] = 0xE5;
+		foreach (int e in libres) dir[e * BYTES_ENTRADA] = 0xE5;
 
 		// Los sellos de fecha de las entradas tocadas se limpian; la primera lleva la fecha.
 		var afectados = new List<int>(ent);
@@ -442,7 +443,7 @@ public class Slice {
 		// Clears the stamp slots of every touched entry, including freed ones, so stale dates do
 		// not carry over.
 		foreach (int e in afectados) {
-			int l3 = e | 3, o = l3 * RESERVADOS;
+			int l3 = e | 3, o = l3 * BYTES_ENTRADA;
 			if (dir[o] != 0x21) continue;
 			int p = o + 1 + (e & 3) * 10;
 			for (int i = 0; i < 10; i++) dir[p + i] = 0;
@@ -465,7 +466,7 @@ public class Slice {
 			throw new ErrorCpm(string.Format(Idioma.T("{0} is read-only."), a.Nombre));
 		// Only the entries are marked free; the data blocks stay on the card and count as free
 		// after Releer.
-		foreach (int e in a.Entradas) dir[e * RESERVADOS] = 0xE5;
+		foreach (int e in a.Entradas) dir[e * BYTES_ENTRADA] = 0xE5;
 		GrabarDir(a.Entradas);
 		Releer();
 	}
@@ -480,7 +481,7 @@ public class Slice {
 		if (Buscar(a.Usuario, nombre) != null)
 			throw new ErrorCpm(string.Format(Idioma.T("{0} already exists."), nombre));
 		foreach (int e in a.Entradas) {
-			int o = e * RESERVADOS;
+			int o = e * BYTES_ENTRADA;
 			// Attribute bits are saved before PonNombre clears them, then put back on the new
 			// characters.
 			byte f9 = dir[o + 9], f10 = dir[o + 10], f11 = dir[o + 11];
@@ -496,7 +497,7 @@ public class Slice {
 	/// <summary>Cambia los atributos de solo lectura y sistema de un archivo.</summary>
 	public void Atributos(ArchivoCpm a, bool soloLectura, bool sistema) {
 		foreach (int e in a.Entradas) {
-			int o = e * RESERVADOS;
+			int o = e * BYTES_ENTRADA;
 			// The name character in the low 7 bits is kept, and only bit 7 is replaced; byte 11 is
 			// left as it is.
 			dir[o + 9]  = (byte)((dir[o + 9]  & 0x7F) | (soloLectura ? 0x80 : 0));
