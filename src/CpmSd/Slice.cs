@@ -384,14 +384,14 @@ public class Slice {
 			if (!usado[b2]) blq.Add(b2);
 
 		// Los datos al sitio primero; si falla la escritura el directorio no se toca.
-		var sector = new byte[BLOQUE];
+		var bloque = new byte[BLOQUE];
 		for (int i = 0; i < blq.Count; i++) {
 			// The unused tail of the last block is filled with byte 26, which is the padding
 			// Extraer can strip.
-			for (int j = 0; j < BLOQUE; j++) sector[j] = 0x1A;       // relleno CTRL-Z
+			for (int j = 0; j < BLOQUE; j++) bloque[j] = 0x1A;       // relleno CTRL-Z
 			int n = Math.Min(BLOQUE, datos.Length - i * BLOQUE);
-			Array.Copy(datos, i * BLOQUE, sector, 0, n);
-			t.Escribir(SectorBloque(blq[i]), sector, 0, SEC_BLOQUE);
+			Array.Copy(datos, i * BLOQUE, bloque, 0, n);
+			t.Escribir(SectorBloque(blq[i]), bloque, 0, SEC_BLOQUE);
 		}
 
 		var ent = new List<int>();
@@ -417,13 +417,13 @@ public class Slice {
 			if (sistema) dir[o + 10] |= 0x80;
 
 			int r = Math.Min(restantes, 128 * (EXM + 1));
-			int l = i * 2, exm = 0;
+			int l = i * 2, cuenta = 0;
 			// Each entry spans two logical extents. With 300 records, entry 0 gets l=1 and count
 			// 128, and entry 1 gets l=2 and count 44, which Releer reads back as 2×128+44.
-			if (r > 0) { l += (r - 1) / 128; exm = r - (((r - 1) / 128) * 128); }
+			if (r > 0) { l += (r - 1) / 128; cuenta = r - (((r - 1) / 128) * 128); }
 			dir[o + 12] = (byte)(l & 0x1F);
 			dir[o + 14] = (byte)(l >> 5);
-			dir[o + 15] = (byte)exm;
+			dir[o + 15] = (byte)cuenta;
 			for (int p = 0; p < PUNTEROS; p++) {
 				int k = i * PUNTEROS + p;
 				// Pointers past the last block stay 0.
