@@ -45,7 +45,7 @@ namespace CpmSd
         /// <summary>Los slices que caben en la partición, quepan o no en el medio.</summary>
         private long particion;
         public const int MAXSLICES = 256;
-        private static readonly byte[] TEXTO_MARCA = System.Text.Encoding.ASCII.GetBytes("CPMSLICE");
+        private static readonly byte[] TEXTO_MARCA = Encoding.ASCII.GetBytes("CPMSLICE");
         /// <summary>
         /// The marker fills bytes 480–487, so the label starts right after it at 488. TROZO is 128
         /// sectors, which is 64 KB per transfer.
@@ -179,7 +179,7 @@ namespace CpmSd
             byte[] dir = Slice.DirectorioVacio(nombre, DateTime.Now);
             // The empty directory goes into slice sectors 32–95 before the marker. A failure in
             // between leaves the slice unmarked.
-            Escribir(desde + 32, dir, 0, 64);
+            Escribir(desde + Slice.RESERVADOS, dir, 0, Slice.SECTORES_DIR);
             // The sector starts zeroed, so only the marker and the label are non-zero.
             byte[] sup = new byte[SEC];
             TEXTO_MARCA.CopyTo(sup, MARCA);
@@ -384,7 +384,7 @@ namespace CpmSd
                 byte[] ajeno = otro.Leer(0, 1);
                 // This checks the file's directory at sectors 32–95, the same place Preparar
                 // writes one.
-                if (!Slice.DirectorioValido(otro.Leer(32, 64)))
+                if (!Slice.DirectorioValido(otro.Leer(Slice.RESERVADOS, Slice.SECTORES_DIR)))
                     throw new ErrorCpm(Idioma.T("That file is not a slice: its directory is not valid."));
                 // The file's own label is kept only when the file carries the marker.
                 string dentro = TieneMarca(ajeno)
