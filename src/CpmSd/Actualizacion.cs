@@ -24,19 +24,18 @@ public static class Actualizacion {
 	/// <summary>La rebanada del <paramref name="sistema"/>: ficheros y disco de datos en memoria.</summary>
 	private static Slice Paquete(byte[] sistema) {
 		// The in-memory card is 2048 sectors before the slice plus the 16384 sectors of slice 0.
-		long total = 18432L;
-		var datos = new byte[total * 512];
+		long total = Tarjeta.INICIO + Tarjeta.SECTORES_SLICE;
+		var datos = new byte[total * Tarjeta.SEC];
 		// Writes the first MBR partition entry, starting at sector 2048 and 16384 sectors long,
 		// and the boot signature at bytes 510 and 511.
 		datos[450] = 0x2E; datos[452] = 0; datos[453] = 0;
-		BitConverter.GetBytes((uint)(RES_BYTES / 8)).CopyTo(datos, 454);   // 2048
-		BitConverter.GetBytes((uint)(8 * 1048576 / 512)).CopyTo(datos, 458); // 16384
+		BitConverter.GetBytes((uint)Tarjeta.INICIO).CopyTo(datos, 454);
+		BitConverter.GetBytes((uint)Tarjeta.SECTORES_SLICE).CopyTo(datos, 458);
 		datos[510] = 0x55; datos[511] = 0xAA;
-		// At most one whole slice (2048 × 4096 bytes) is copied, and a shorter package leaves the
+		// At most one whole slice (8 MB) is copied, and a shorter package leaves the
 		// rest zero.
-		Array.Copy(sistema, 0, datos, 2048L * 512, Math.Min(sistema.Length, 2048L * 4096));
-		var tc = new MemoryStream(datos);
-		return new Tarjeta(tc, total, "SYSTEM.IMG").AbrirSlice(0);
+		Array.Copy(sistema, 0, datos, Tarjeta.INICIO * Tarjeta.SEC, Math.Min(sistema.Length, Tarjeta.SECTORES_SLICE * Tarjeta.SEC));
+		return new Tarjeta(new MemoryStream(datos), total, "SYSTEM.IMG").AbrirSlice(0);
 	}
 
 	private static bool Conservar(string nombre) {
@@ -55,14 +54,14 @@ public static class Actualizacion {
 	private static byte[] ArranqueNuevo(Tarjeta t, byte[] sistema, out bool cambia) {
 		// Reads the 32 reserved sectors, 16384 bytes, so both arrays have the same length for the
 		// comparison.
-		byte[] viejo = t.Leer(2048, 32);
+		byte[] viejo = t.Leer(Tarjeta.INICIO, Slice.RESERVADOS);
 		var nuevo = new byte[RES_BYTES];
 		// The package must hold at least 16384 bytes, or the copy throws.
 		Array.Copy(sistema, nuevo, RES_BYTES);
 		nuevo[NSLICES] = viejo[NSLICES];
 		nuevo[29] = viejo[29];
 		// Bytes 480 to 503 are kept from the card.
-		Array.Copy(viejo, MARCA, nuevo, MARCA, 24);
+		Array.Copy(viejo, MARCA, nuevo, MARCA, FIN_MARCA - MARCA);
 
 		cambia = !Iguales(viejo, nuevo);
 		return nuevo;
@@ -82,7 +81,7 @@ public static class Actualizacion {
 		var disco = t.AbrirSlice(0);
 		Slice paquete = Paquete(sistema);
 		var plan = new PlanActualizacion();
-		byte[] arranque = ArranqueNuevo(t, sistema, out plan.CambiaArranque);
+		ArranqueNuevo(t, sistema, out plan.CambiaArranque);
 		int libres = disco.BloquesLibres, entradas = disco.EntradasLibres;
 		foreach (ArchivoCpm a in Orden(paquete)) {
 			ArchivoCpm viejo = disco.Buscar(a.Usuario, a.Nombre);
@@ -133,8 +132,8 @@ public static class Actualizacion {
 			byte[] arranque = ArranqueNuevo(t, sistema, out cambiaD);
 			// Sectors 1 to 31 are written first and sector 0 last, so the first sector of the boot
 			// area changes only after the rest is in place.
-			t.Escribir(2049, arranque, 512, 31);
-			t.Escribir(2048, arranque, 0, 1);
+			t.Escribir(Tarjeta.INICIO + 1, arranque, Tarjeta.SEC, Slice.RESERVADOS - 1);
+			t.Escribir(Tarjeta.INICIO, arranque, 0, 1);
 		}
 		avance(100, null);
 		return plan;
